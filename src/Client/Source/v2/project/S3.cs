@@ -211,7 +211,7 @@ namespace Core
                                         bool doUploadCheck = false;
                                         try
                                         {
-                                            GetObjectMetadataResponse metadataResponse = s3Client.GetObjectMetadata(metadataRequest);
+                                            GetObjectMetadataResponse metadataResponse = s3Client.GetObjectMetadataAsync(metadataRequest).GetAwaiter().GetResult();
                                             // Throws AmazonS3Exception if object does not exist, which is fine.
                                             if (metadataResponse.ContentLength == request.Data.Length)
                                             {
