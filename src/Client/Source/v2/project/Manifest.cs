@@ -44,9 +44,9 @@ namespace Core
         public static Manifest CreateFromPath(string inputBasePath)
         {
             string inputBasePathWithTerminalSlash = inputBasePath;
-            if (!inputBasePathWithTerminalSlash.EndsWith("\\"))
+            if (!inputBasePathWithTerminalSlash.EndsWith(Path.DirectorySeparatorChar))
             {
-                inputBasePathWithTerminalSlash += @"\";
+                inputBasePathWithTerminalSlash += Path.DirectorySeparatorChar;
             }
 
             Manifest manifest = new Manifest();
@@ -75,7 +75,7 @@ namespace Core
 
                     string directoryName = "";
 
-                    if (fileName.Contains('\\'))
+                    if (fileName.Contains(Path.DirectorySeparatorChar))
                     {
                         // Any remainder is the directory in that path.
                         directoryName = Path.GetDirectoryName(fileName);
@@ -125,8 +125,8 @@ namespace Core
                     string directoryName = splits[0];
                     string fileName = splits[1];
                     Sha1Hash hash = Sha1Hash.Parse(splits[2]);
-                    DateTime creationDate = DateTime.Parse(splits[3]);
-                    DateTime modifiedDate = DateTime.Parse(splits[4]);
+                    DateTime creationDate = DateTime.Parse(splits[3], null, System.Globalization.DateTimeStyles.RoundtripKind);
+                    DateTime modifiedDate = DateTime.Parse(splits[4], null, System.Globalization.DateTimeStyles.RoundtripKind);
                     
                     manifest.Add(directoryName, fileName, hash, creationDate, modifiedDate);
                 }
