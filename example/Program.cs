@@ -56,13 +56,14 @@ namespace Example
             {
                 published.Versions.Add(version);
             }
-            Upload("feed_list", feed + "\n");
-            Upload("feed_list_v2", feed + "\n");
+            // Add the feed to both feed lists, keeping the feeds already listed.
+            string errorDiagnostic;
+            Upload("feed_list", string.Join("\n", (S3.FetchFeedListV1(out errorDiagnostic) ?? Enumerable.Empty<string>()).Union(new[] { feed })) + "\n");
+            Upload("feed_list_v2", string.Join("\n", (S3.FetchFeedListV2(out errorDiagnostic) ?? Enumerable.Empty<string>()).Union(new[] { feed })) + "\n");
             Upload(string.Format("{0}_versions", feed), string.Join("\n", published.Versions) + "\n");
             Upload(string.Format("{0}_current", feed), version + "\n");
 
             // Patch: fetch the current version's manifest, then each file that the target lacks or holds otherwise.
-            string errorDiagnostic;
             Console.WriteLine("Feeds: {0}", string.Join(", ", S3.FetchFeedListV2(out errorDiagnostic)));
             VersionList versions = S3.FetchVersionList(feed);
             Console.WriteLine("Versions: {0}; current: {1}", string.Join(", ", versions.Versions), versions.Current);
