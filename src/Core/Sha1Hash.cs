@@ -43,9 +43,9 @@ namespace Core
             {
                 for (int i = 0; i < 20; i++)
                 {
-                    int whole = i / 4;
-                    int index0 = 2 * i + whole;
-                    int index1 = 2 * i + whole + 1;
+                    int shift = i / 4;
+                    int index0 = 2 * i + shift;
+                    int index1 = 2 * i + shift + 1;
                     char c0 = text[index0];
                     char c1 = text[index1];
                     int h0 = c0 >= '0' && c0 <= '9' ? c0 - '0' : c0 - 'a' + 10;
@@ -63,43 +63,41 @@ namespace Core
             // Each byte adds two characters hexadecimal; 0-9a-f.
             // In addition our flavor has 4 underscores to split it into 5 groups,
             // plus a terminating null character.
-            char* data = stackalloc char[8 * 5 + 4 + 1];
+            char* chars = stackalloc char[8 * 5 + 4 + 1];
 
-            data[8] = '_';
-            data[17] = '_';
-            data[26] = '_';
-            data[35] = '_';            
+            chars[8] = '_';
+            chars[17] = '_';
+            chars[26] = '_';
+            chars[35] = '_';            
 
-            fixed(byte* dptr = this.data)
+            fixed(byte* dptr = data)
             {
                 for (int i = 0; i < 20; i++)
                 {
                     var b = dptr[i];
-                    int whole = b >> 4;
-                    int fraction = b & 0xf;
+                    int high = b >> 4;
+                    int low = b & 0xf;
 
-                    var c0 = (char) (whole < 10 ? '0' + whole : 'a' + whole - 10);
-                    var c1 = (char) (fraction < 10 ? '0' + fraction : 'a' + fraction - 10);
+                    var c0 = (char) (high < 10 ? '0' + high : 'a' + high - 10);
+                    var c1 = (char) (low < 10 ? '0' + low : 'a' + low - 10);
 
                     int shift = i / 4;
                     int index0 = 2 * i + shift;
                     int index1 = 2 * i + shift + 1;
-                    data[index0] = c0;
-                    data[index1] = c1;
+                    chars[index0] = c0;
+                    chars[index1] = c1;
                 }                
             }
 
-            return new string(data);
+            return new string(chars);
         }
 
         public override int GetHashCode()
         {
             // Our hash has good distribution so we could just take first four bytes,
             // but it won't hurt to combine them.
-            var h = 0;
             fixed(byte* dptr = data)
-                h |= *dptr << 24 | *(dptr + 1) << 16 | *(dptr + 2) << 8 | *(dptr + 3);
-            return h;
+                return *dptr << 24 | *(dptr + 1) << 16 | *(dptr + 2) << 8 | *(dptr + 3);
         }
 
         public static bool operator ==(Sha1Hash lhs, Sha1Hash rhs)
