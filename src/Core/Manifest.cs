@@ -63,11 +63,9 @@ namespace Core
                 var files = Directory.GetFiles(current);
                 foreach(var path in files)
                 {
-                    var fullInputUri = path;
-
-                    // By definition input Uri had to be in this directory
+                    // By definition input path had to be in this directory
                     // so this becomes the relative path to the input (or copy the name).
-                    var fileName = fullInputUri.Remove(0, inputBasePathWithTerminalSlash.Length).ToLower();
+                    var fileName = path.Remove(0, inputBasePathWithTerminalSlash.Length).ToLower();
                     if (fileName == manifestExclude)
                     {
                         continue;
