@@ -171,9 +171,9 @@ namespace Core
 
                                                         totalBytesRead += bytesRead;
                                                         bufferStream.Write(copyByteBuffer, 0, bytesRead);
-                                                        int currentProgress = prevProgress / (1 << 20);
-                                                        int totalProgress = totalBytesRead / (1 << 20);
-                                                        if (currentProgress != totalProgress)
+                                                        int prevMegabytes = prevProgress / (1 << 20);
+                                                        int totalMegabytes = totalBytesRead / (1 << 20);
+                                                        if (prevMegabytes != totalMegabytes)
                                                         {
                                                             diagnosticSpam.AppendFormat("{0} : Download progress, {1} bytes\n", request.Key, totalBytesRead);
                                                         }
@@ -208,21 +208,21 @@ namespace Core
                                         GetObjectMetadataRequest metadataRequest = new GetObjectMetadataRequest();
                                         metadataRequest.BucketName = request.Bucket;
                                         metadataRequest.Key = request.Key;
-                                        bool doUploadCheck = false;
+                                        bool remoteHasSameLength = false;
                                         try
                                         {
                                             GetObjectMetadataResponse metadataResponse = s3Client.GetObjectMetadataAsync(metadataRequest).GetAwaiter().GetResult();
                                             // Throws AmazonS3Exception if object does not exist, which is fine.
                                             if (metadataResponse.ContentLength == request.Data.Length)
                                             {
-                                                doUploadCheck = true;
+                                                remoteHasSameLength = true;
                                             }
                                         }
                                         catch (AmazonS3Exception)
                                         {
                                         }
 
-                                        if (!doUploadCheck || request.AllowOverwrite)
+                                        if (!remoteHasSameLength || request.AllowOverwrite)
                                         {
                                             transferUtility.Upload(new MemoryStream(request.Data), request.Bucket, request.Key);
                                         }
@@ -251,8 +251,7 @@ namespace Core
             S3.SubmitS3Request(feedListRequest);
             feedListRequest.Wait();
 
-            var responseSuccess = feedListRequest.Success;
-            if (responseSuccess)
+            if (feedListRequest.Success)
             {
                 using (StreamReader streamReader = new StreamReader(new MemoryStream(feedListRequest.Data)))
                 {
@@ -282,8 +281,7 @@ namespace Core
             S3.SubmitS3Request(feedListRequest);
             feedListRequest.Wait();
 
-            var responseSuccess = feedListRequest.Success;
-            if (responseSuccess)
+            if (feedListRequest.Success)
             {
                 using (StreamReader streamReader = new StreamReader(new MemoryStream(feedListRequest.Data)))
                 {
